@@ -32,7 +32,7 @@ namespace stip_portal
                 Logger.WriteLine("Business rule checks completed.", false);
                 dbDef.Close();
                 TimeSpan duration = DateTime.Now.Subtract(start);
-                Logger.WriteLine("Total Duration: " + duration.TsToString("G"), false);
+                Logger.WriteLine("Total Duration: " + StringTools.TsToString(duration, "G"), false);
             }
             catch (Exception ex)
             {

@@ -619,7 +619,7 @@ namespace stip_portal
                                     {
                                         var linka = rs[iset].List.Values[i];
                                         t.Rows.Add(
-                                            projectId,
+                                            rs[iset].Projid,
                                             rightTable,
                                             Convert.ToInt64(linka[0]),
                                             Math.Round(Convert.ToDecimal(linka[1]), 3),
