@@ -86,8 +86,8 @@ class Session
                 w.Write((byte)16);
                 w.Write((ushort)text.Length);
                 w.Write(Encoding.Unicode.GetBytes(text));
-                w.Write((short)0);
-                w.Write(0);
+                w.Write((short)0); // empty server and procedure names
+                w.Write(0); // line number
                 Done(w, type == 0x03 ? (byte)0xFE : (byte)0xFD, 2, 0);
             }
             Send(((MemoryStream)w.BaseStream).ToArray());
@@ -109,14 +109,7 @@ class Session
     byte[] ReadExact(int count)
     {
         var buffer = new byte[count];
-        try
-        {
-            net.ReadExactly(buffer);
-        }
-        catch (EndOfStreamException e)
-        {
-            throw new IOException("closed", e);
-        }
+        net.ReadExactly(buffer); // EndOfStreamException, an IOException, ends the session
         return buffer;
     }
 
