@@ -293,7 +293,7 @@ class Session
         {
             return bytes.Length switch { 1 => bytes[0], 2 => BitConverter.ToInt16(bytes), 4 => BitConverter.ToInt32(bytes), _ => BitConverter.ToInt64(bytes) };
         }
-        var value = decimal.Parse(new BigInteger(bytes.AsSpan(1), true).ToString(), CultureInfo.InvariantCulture) / (decimal)Math.Pow(10, type.Scale);
+        var value = (decimal)new BigInteger(bytes.AsSpan(1), true) / (decimal)Math.Pow(10, type.Scale);
         return bytes[0] == 1 ? value : -value;
     }
 
