@@ -283,7 +283,7 @@ namespace stip_portal
 
                     var dateDifference = ((DateTime)lfield).Subtract((DateTime)rfield).TotalDays;
 
-                    return Math.Min(Math.Max((decimal)dateDifference / scale, 0), 1);
+                    return 1 - Math.Min(Math.Abs((decimal)dateDifference) / scale, 1);
 
                 //text
                 case 6:

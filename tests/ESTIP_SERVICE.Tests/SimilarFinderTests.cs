@@ -23,8 +23,21 @@ namespace stip_portal
             {
                 new SimilarFinder().GetLinks(con, 0, 0, 0, -1L, 1);
             }
-            Assert.Equal("1>11:92.188:101:1,2>12:100.000:102:1,4>13:92.708:103:1", Db.Query(Db.Links));
+            Assert.Equal("1>11:94.271:101:1,2>12:100.000:102:1,4>13:94.792:103:1", Db.Query(Db.Links));
             Assert.Equal("1>11,2>12,4>13", Db.Query(Db.Ties));
+        }
+
+        [Fact]
+        public void GetLinks_scores_the_same_revision_date_above_one_30_days_off()
+        {
+            Db.Reset("INSERT INTO TBL_MAIN (ID, PROJECT_TYPE, AREA_ID, CSJ, DESCRIPTION, REVISION_DATE) VALUES (51, 0, 1, '000000051', 'ADD RAMPS', '2026-03-31');"
+                + " INSERT INTO TBL_MAIN_DCIS (ID, ISN, PROJECT_TYPE, AREA_ID, CSJ, DESCRIPTION, REVISION_DATE) VALUES"
+                + " (53, 153, 0, 1, '000000053', 'ADD RAMPS', '2026-03-31'), (54, 154, 0, 1, '000000054', 'ADD RAMPS', '2026-03-01');");
+            using (var con = Db.Open())
+            {
+                new SimilarFinder().GetLinks(con, 0, 0, 0, -1L, 1);
+            }
+            Assert.Equal("51>53:94.792:153:1", Db.Query(Db.Links));
         }
 
         [Fact]
@@ -36,7 +49,7 @@ namespace stip_portal
             {
                 new SimilarFinder().GetLinks(con, 1, 0, 0, -1L, 1);
             }
-            Assert.Equal("21>31:79.646:131:0,21>32:71.566:132:0,22>32:79.646:132:1", Db.Query(Db.Links));
+            Assert.Equal("21>31:82.301:131:0,21>32:74.221:132:0,22>32:82.301:132:1", Db.Query(Db.Links));
         }
 
         [Fact]
@@ -48,7 +61,7 @@ namespace stip_portal
             {
                 new SimilarFinder().GetLinks(con, 0, 1, 2, 7L, 1);
             }
-            Assert.Equal("1>41:93.204:-:1", Db.Query(Db.Links));
+            Assert.Equal("1>41:95.146:-:1", Db.Query(Db.Links));
             Assert.Equal("", Db.Query(Db.Ties));
         }
 
