@@ -21,13 +21,13 @@ namespace stip_portal
             // Initialize arrays
             int arrayLength = Math.Min(limit > 0 ? limit : int.MaxValue, Math.Max(sourceLength, targetLength)) + 1;
 
-            int[] distanceValues = new int[arrayLength];
-            int[] distanceValues_1 = new int[arrayLength];
+            int[] currentLeft = new int[arrayLength];
+            int[] currentRight = new int[arrayLength];
 
-            int[] km1_1 = new int[arrayLength];
-            int[] km2_1 = new int[arrayLength];
-            int[] km1_D1 = new int[arrayLength];
-            int[] km2_D1 = new int[arrayLength];
+            int[] lastRight = new int[arrayLength];
+            int[] lastLeft = new int[arrayLength];
+            int[] priorRight = new int[arrayLength];
+            int[] priorLeft = new int[arrayLength];
 
             int delta = (sourceLength - targetLength);
             int maxDelta = Math.Abs(delta);
@@ -38,22 +38,21 @@ namespace stip_portal
             }
 
             int offset;
-            int i;
 
             if (delta <= 0)
             {
                 for (offset = 0; offset <= maxDelta; offset++)
                 {
-                    km1_1[offset] = ((maxDelta - offset) - 1);
-                    km1_D1[offset] = -1;
+                    lastRight[offset] = ((maxDelta - offset) - 1);
+                    priorRight[offset] = -1;
                 }
             }
             else
             {
-                for (i = 0; i <= maxDelta; i++)
+                for (offset = 0; offset <= maxDelta; offset++)
                 {
-                    km2_1[i] = -1;
-                    km2_D1[i] = -1;
+                    lastLeft[offset] = -1;
+                    priorLeft[offset] = -1;
                 }
             }
 
@@ -66,20 +65,20 @@ namespace stip_portal
                 
                 if (fillEven)
                 {
-                    km1_1[offset] = -1;
+                    lastRight[offset] = -1;
                 }
 
                 int ems = -1;
 
                 while (offset > 0)
                 {
-                    distanceValues_1[offset] = ems = this.computeRow(
+                    currentRight[offset] = ems = this.computeRow(
                          delta + offset, 
                          maxDelta - offset, 
                          source, 
                          target, 
-                         km1_D1[offset - 1], 
-                         km1_1[offset], 
+                         priorRight[offset - 1], 
+                         lastRight[offset], 
                          ems);
                     offset--;
                 }
@@ -88,21 +87,21 @@ namespace stip_portal
 
                 if (fillEven)
                 {
-                    km2_1[offset] = ((maxDelta - delta) / 2) - 1;
+                    lastLeft[offset] = ((maxDelta - delta) / 2) - 1;
                 }
 
                 int edp = (fillEven) ? -1 : (maxDelta - delta) / 2;
 
                 while (offset > 0)
                 {
-                    distanceValues[offset] = edp = this.computeRow(
+                    currentLeft[offset] = edp = this.computeRow(
                         delta - offset, 
                         maxDelta - offset, 
                         source,
                         target, 
                         edp, 
-                        km2_1[offset], 
-                        km2_D1[offset - 1]);
+                        lastLeft[offset], 
+                        priorLeft[offset - 1]);
                     offset--;
                 }
 
@@ -112,7 +111,7 @@ namespace stip_portal
                     source, 
                     target, 
                     edp, 
-                    km2_1[0], 
+                    lastLeft[0], 
                     ems);
 
                 if (emp == targetLength)
@@ -128,20 +127,20 @@ namespace stip_portal
                 }
                 else
                 {
-                    distanceValues[0] = distanceValues_1[0] = emp;
+                    currentLeft[0] = currentRight[0] = emp;
 
                     int[] temp = null;
 
                     // swap arrays
-                    temp = km2_D1;
-                    km2_D1 = km2_1;
-                    km2_1 = distanceValues;
-                    distanceValues = temp;
+                    temp = priorLeft;
+                    priorLeft = lastLeft;
+                    lastLeft = currentLeft;
+                    currentLeft = temp;
 
-                    temp = km1_D1;
-                    km1_D1 = km1_1;
-                    km1_1 = distanceValues_1;
-                    distanceValues_1 = temp;
+                    temp = priorRight;
+                    priorRight = lastRight;
+                    lastRight = currentRight;
+                    currentRight = temp;
 
                     fillEven = !fillEven;
                 }
@@ -152,16 +151,15 @@ namespace stip_portal
 
         private int computeRow(int k, int p, string a, string b, int knownLeft, int knownAbove, int knownRight)
         {
-            int j = 0;
             int z = 0;
             if (Math.Abs(k) > p)
             {
-                return j;
+                return 0;
             }
 
             if (p < 0)
             {
-                return j;
+                return 0;
             }
             
             if (p == 0)
@@ -297,7 +295,7 @@ namespace stip_portal
                         rfield = "";
                     }
 
-                    var ebrul = BRUL_Edit_Distance(
+                    var editDistance = BRUL_Edit_Distance(
                         Convert.ToString(lfield), 
                         Convert.ToString(rfield), 
                         (int)(Convert.ToString(lfield).Length * scale));
@@ -305,7 +303,7 @@ namespace stip_portal
                     return 
                         Math.Max( 
                             1
-                            - (decimal)ebrul / 
+                            - (decimal)editDistance / 
                                 Math.Max(Convert.ToString(lfield).Length, 1),
                             0);
 
