@@ -501,12 +501,12 @@ namespace stip_portal
             switch (type)
             {
                 case 0:
-                    maxScore = new decimal(96);
+                    maxScore = 96M;
 
                     switch (rtype)
                     {
                         case 1:
-                            maxScore = new decimal(103);
+                            maxScore = 103M;
                             break;
                     }
 
@@ -621,7 +621,7 @@ namespace stip_portal
                                             rightTable,
                                             Convert.ToInt64(linka[0]),
                                             Math.Round(Convert.ToDecimal(linka[1]), 3),
-                                            (((linka[2] != null)) ? (long?)Convert.ToInt64(linka[2]) : null),
+                                            (linka[2] != null ? (long?)Convert.ToInt64(linka[2]) : null),
                                             0);
                                     }
                                 }
@@ -630,12 +630,12 @@ namespace stip_portal
                             }
 
 
-                            var projectScore = new decimal(0);
+                            var projectScore = 0M;
 
                             for (var i = 0; i < this._oColumnWeights.GetLength(0); i++)
                             {
                                 var columnName = (string)this._oColumnWeights[i, 0];
-                                var columnScore = new decimal(0);
+                                var columnScore = 0M;
 
                                 if (columnName != "PROJECT_TYPE")
                                 {
@@ -719,7 +719,7 @@ namespace stip_portal
                             var i = 0;
                             while (i < r.List.Count)
                             {
-                                if (r.GetScore(i) < new decimal(78))
+                                if (r.GetScore(i) < 78M)
                                 {
                                     r.DropAtIndex(i);
                                 }
@@ -808,7 +808,7 @@ namespace stip_portal
                                 rightTable, 
                                 Convert.ToInt64(link[0]), 
                                 Math.Round(Convert.ToDecimal(link[1]), 3), 
-                                (((link[2] != null)) ? (long?)Convert.ToInt64(link[2]) : null),
+                                (link[2] != null ? (long?)Convert.ToInt64(link[2]) : null),
                                 apply);
                         }
                     }
@@ -824,7 +824,7 @@ namespace stip_portal
                             var i = 0;
                             while (i < r.List.Count)
                             {
-                                if (r.GetScore(i) < new decimal(78))
+                                if (r.GetScore(i) < 78M)
                                 {
                                     r.DropAtIndex(i);
                                 }
@@ -911,7 +911,7 @@ namespace stip_portal
                                 rightTable,
                                 Convert.ToInt64(link[0]),
                                 Math.Round(Convert.ToDecimal(link[1]), 3),
-                                (((link[2] != null)) ? (long?)Convert.ToInt64(link[2]) : null),
+                                (link[2] != null ? (long?)Convert.ToInt64(link[2]) : null),
                                 1);
                         }
                     }
@@ -959,7 +959,7 @@ namespace stip_portal
 
             public void Add(object id, decimal score, object isn)
             {
-                var key = score + (Convert.ToDecimal(id) * ((decimal)1 / (decimal)10000000000));
+                var key = score + (Convert.ToDecimal(id) * (1M / 10000000000M));
 
                 if (!this.List.ContainsKey(key))
                 {
@@ -968,7 +968,7 @@ namespace stip_portal
                         new object[]
                         {
                             Convert.ToInt64(id),
-                            Convert.ToDecimal(score),
+                            score,
                             DBNull.Value.Equals(isn) ? (long?)null : Convert.ToInt64(isn)
                         });
                 }
@@ -977,7 +977,7 @@ namespace stip_portal
                     this.List[key] = new object[]
                     {
                         Convert.ToInt64(id),
-                        Convert.ToDecimal(score),
+                        score,
                         DBNull.Value.Equals(isn) ? (long?)null : Convert.ToInt64(isn)
                     };
                 }
