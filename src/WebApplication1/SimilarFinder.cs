@@ -4,7 +4,6 @@ namespace stip_portal
     using System.Collections.Generic;
     using System.Data;
     using System.Data.SqlClient;
-    using System.Globalization;
     using System.Linq;
 
     public class SimilarFinder
@@ -574,7 +573,7 @@ namespace stip_portal
                 switch (limitType)
                 {
                     case 1:
-                        command.Parameters.AddWithValue("@AREA_ID", int.Parse(limitID.ToString(CultureInfo.InvariantCulture)));
+                        command.Parameters.AddWithValue("@AREA_ID", Convert.ToInt32(limitID));
                         break;
 
                     case 2:
